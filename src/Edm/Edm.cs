@@ -4,8 +4,10 @@ using JSON;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Threading;
+using System.Xml;
 
 namespace Edm
 {
@@ -56,12 +58,18 @@ namespace Edm
 		}
 		public EdmArgument( string name, DateTime arg )
 		{
+			Name = name;
+			Value = new JSON.Element( XmlConvert.ToString( arg, XmlDateTimeSerializationMode.RoundtripKind ) );
 		}
 		public EdmArgument( string name, TimeSpan arg )
 		{
+			Name = name;
+			Value = new JSON.Element( XmlConvert.ToString( arg ) );
 		}
 		public EdmArgument( string name, object arg )
 		{
+			Name = name;
+			Value = new JSON.Element( Convert.ToString( arg, CultureInfo.InvariantCulture ) );
 		}
 		public override string ToString()
 		{

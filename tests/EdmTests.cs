@@ -120,18 +120,23 @@ namespace Tests
 		[Fact]
 		public void WritesArgumentBody()
 		{
+			var people = new Element( ElementTypeEnum.Members );
+			people.Members.Add( Person( "bob", 40 ) );
+			people.Members.Add( new Element( ElementTypeEnum.Null ) );
 			var body = new EdmArgument(
 				new EdmArgument( "name", "say \"hi\"" ),
 				new EdmArgument( "count", 2 ),
 				new EdmArgument( "active", false ),
 				new EdmArgument( "ratio", 1.5 ),
 				new EdmArgument( "person", new EdmValue( Person( "alice", 30 ) ) ),
+				new EdmArgument( "people", new EdmValue( Response( "value", people ) ) ),
 				new EdmArgument( "when", new DateTime( 2020, 1, 2, 3, 4, 5, DateTimeKind.Utc ) ),
 				new EdmArgument( "span", new TimeSpan( 1, 30, 0 ) ),
 				new EdmArgument( "color", Color.Green ),
 				new EdmArgument( "price", 1.5m ) );
 
 			Assert.Equal( "{\"name\":\"say \\u0022hi\\u0022\",\"count\":2,\"active\":false,\"ratio\":1.5,\"person\":{\"Name\":\"alice\",\"Age\":30}," +
+				"\"people\":[{\"Name\":\"bob\",\"Age\":40},null]," +
 				"\"when\":\"2020-01-02T03:04:05Z\",\"span\":\"PT1H30M\",\"color\":\"Green\",\"price\":\"1.5\"}", body.ToString() );
 		}
 	}

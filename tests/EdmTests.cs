@@ -4,6 +4,7 @@ using JSON;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using Xunit;
 
@@ -60,6 +61,9 @@ namespace Tests
 			var empty = new EdmValue( Response( "value", members ) );
 			Assert.False( empty.HasContent );
 			Assert.Equal( 0, empty.ODataCount );
+			var none = new EdmValue( Response( "Friends", new Element( ElementTypeEnum.Members ) ) )["Friends"];
+			Assert.False( none.HasContent );
+			Assert.Equal( 0, none.ODataCount );
 		}
 
 		[Fact]
@@ -79,6 +83,7 @@ namespace Tests
 				labels.Add( member.ODataContext );
 			Assert.Equal( new[] { "('Name')", "('Age')", "('Friend')", "('Friends')" }, labels );
 			Assert.Equal( 40, value["Friends"][0]["Age"].Int32 );
+			Assert.Equal( 1, value["Friends"].ODataCount );
 			string name;
 			Assert.True( value.TryGetValue( "Name", out name ) );
 			Assert.Equal( "alice", name );
@@ -98,6 +103,7 @@ namespace Tests
 			entity.Properties["Id"] = new Element( "0f8fad5b-d9cb-469f-a165-70867728950e" );
 			entity.Properties["When"] = new Element( "2020-01-02T03:04:05Z" );
 			entity.Properties["Color"] = new Element( "Green" );
+			entity.Properties["Span"] = new Element( "PT1H30M" );
 			entity.Properties["Bad"] = new Element( "abc" );
 			var value = new EdmValue( entity );
 
@@ -106,10 +112,24 @@ namespace Tests
 			Assert.True( value["Active"].Boolean );
 			Assert.Equal( new Guid( "0f8fad5b-d9cb-469f-a165-70867728950e" ), value["Id"].Guid );
 			Assert.Equal( new DateTime( 2020, 1, 2, 3, 4, 5 ), value["When"].DateTimeOffset );
+			Assert.Equal( new TimeSpan( 1, 30, 0 ), value["Span"].Duration );
 			Assert.Equal( Color.Green, value["Color"].EnumParse<Color>() );
 			Assert.Equal( 0, value["Bad"].Int32 );
 			Assert.Equal( DateTime.MinValue, value["Bad"].DateTimeOffset );
 			Assert.Equal( Color.Red, value["Bad"].EnumParse<Color>() );
+			Assert.Equal( TimeSpan.Zero, value["Bad"].Duration );
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo( "de-DE" );
+			try
+			{
+				Assert.Equal( 1.5, value["Ratio"].Double );
+				Assert.Equal( 1.5m, value["Ratio"].Decimal );
+				Assert.Equal( 1.5f, value["Ratio"].Single );
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 
 			Assert.Equal( 7, EdmValueFactory.Int32.Create( value["Count"] ) );
 			Assert.Equal( 1.5, EdmValueFactory.Double.Create( value["Ratio"] ) );

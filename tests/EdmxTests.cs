@@ -20,7 +20,7 @@ namespace Tests
 				<Key>
 					<PropertyRef Name=""Name""/>
 				</Key>
-				<Property Name=""Name"" Type=""Edm.String""/>
+				<Property Name=""Name"" Type=""Edm.String""></Property>
 				<Property Name=""Age"" Type=""Edm.Int32""/>
 				<Property Name=""Tags"" Type=""Collection(Edm.String)""/>
 				<Property Name=""Favourite"" Type=""D.Color""/>
@@ -64,6 +64,7 @@ namespace Tests
 			Assert.Null( person.Find( "Key" ) );
 			Assert.Null( person.ReturnType );
 			Assert.Equal( 5, person.Contains.Count );
+			Assert.Empty( person.FindName( "Name" ).Contains );
 			Assert.Equal( "Collection<Person>", person.FindName( "Friends" )["Type"] );
 			Assert.Equal( "Color", schema.Search( "Person/Favourite" )["Type"] );
 			Assert.Equal( "A person", person.Annotations[0].Find( "String" ).Text );

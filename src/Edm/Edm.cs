@@ -235,6 +235,7 @@ namespace Edm
 		private EdmValue( JSON.Element data, string index )
 		{
 			json = data;
+			ODataCount = -1;
 			if ( json.ValueType == JSON.ElementTypeEnum.Properties )
 			{
 				Element valueType;
@@ -390,17 +391,25 @@ namespace Edm
 			get
 			{
 				TimeSpan result;
-				// The same replacement is applied to durations, and anything TimeSpan cannot parse
-				// gives TimeSpan.Zero.
-				return raw == null || !TimeSpan.TryParse( raw.Replace( "T", " " ).Replace( "Z", " " ), out result ) ? TimeSpan.Zero : result;
+				try
+				{
+					// OData writes a duration in the ISO 8601 period format, such as "PT1H30M".
+					return XmlConvert.ToTimeSpan( raw );
+				}
+				catch ( FormatException )
+				{
+					// Other text gets the same replacement as dates, and anything TimeSpan cannot
+					// parse gives TimeSpan.Zero.
+					return raw == null || !TimeSpan.TryParse( raw.Replace( "T", " " ).Replace( "Z", " " ), out result ) ? TimeSpan.Zero : result;
+				}
 			}
 		}
 
 		/// <summary>Time value ranging from 0:0:0.zero to 23:59:59.999999999999.</summary>
 		public DateTime TimeOfDay { get { return DateTimeOffset; } }
-		public decimal Decimal { get { decimal result; decimal.TryParse( raw, out result ); return result; } }
-		public double Double { get { double result; double.TryParse( raw, out result ); return result; } }
-		public float Single { get { float result; float.TryParse( raw, out result ); return result; } }
+		public decimal Decimal { get { decimal result; decimal.TryParse( raw, CultureInfo.InvariantCulture, out result ); return result; } }
+		public double Double { get { double result; double.TryParse( raw, CultureInfo.InvariantCulture, out result ); return result; } }
+		public float Single { get { float result; float.TryParse( raw, CultureInfo.InvariantCulture, out result ); return result; } }
 		public Guid Guid { get { Guid result; Guid.TryParse( raw, out result ); return result; } }
 		public Int16 Int16 { get { Int16 result; Int16.TryParse( raw, out result ); return result; } }
 		public Int32 Int32 { get { Int32 result; Int32.TryParse( raw, out result ); return result; } }

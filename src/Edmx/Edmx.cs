@@ -51,6 +51,7 @@ namespace Edmx
 			Type = reader.LocalName;
 			// Despite its name this is true when the element has children or text to read.
 			var isEmpty = !reader.IsEmptyElement;
+			var depth = reader.Depth + 1;
 			if ( reader.HasAttributes && reader.MoveToFirstAttribute() )
 			{
 				// Every attribute value has the schema namespace and alias prefixes removed and
@@ -76,7 +77,6 @@ namespace Edmx
 			reader.Read();
 			if ( isEmpty )
 			{
-				var depth = reader.Depth;
 				// The loop reads siblings at the first child's depth and stops at this element's
 				// end tag. Each child constructor consumes its own subtree.
 				while ( depth <= reader.Depth && !reader.EOF )

@@ -156,8 +156,7 @@ namespace Edmx
 		/// <returns>child node</returns>
 		public EdmType Find( string type )
 		{
-			var live = new TypeMatch( type );
-			return Contains.Find( live.IsMatch );
+			return Contains.Find( new TypeMatch( type ).IsMatch );
 		}
 
 		/// <summary>
@@ -167,14 +166,12 @@ namespace Edmx
 		/// <returns>Collection of child elements</returns>
 		public List<EdmType> FindAll( string type )
 		{
-			var live = new TypeMatch( type );
-			return Contains.FindAll( live.IsMatch );
+			return Contains.FindAll( new TypeMatch( type ).IsMatch );
 		}
 
 		public EdmType FindName( string name )
 		{
-			var live = new NameMatch( name );
-			return Contains.Find( live.IsMatch );
+			return Contains.Find( new NameMatch( name ).IsMatch );
 		}
 
 		public EdmType Search( string path )

@@ -49,8 +49,8 @@ namespace Edmx
 				Schema = parent.Schema;
 
 			Type = reader.LocalName;
-			// Despite its name this is true when the element has children or text to read.
-			var isEmpty = !reader.IsEmptyElement;
+			// False for a self-closing element such as <Property/>, which has no content or end tag.
+			var hasEndTag = !reader.IsEmptyElement;
 			var depth = reader.Depth + 1;
 			if ( reader.HasAttributes && reader.MoveToFirstAttribute() )
 			{
@@ -75,7 +75,7 @@ namespace Edmx
 				Schema.Index( this );
 
 			reader.Read();
-			if ( isEmpty )
+			if ( hasEndTag )
 			{
 				// The loop reads siblings at the first child's depth and stops at this element's
 				// end tag. Each child constructor consumes its own subtree.
@@ -349,10 +349,10 @@ namespace Edmx
 			var passes = new List<string>();
 			// For a bound operation, the first child is the binding parameter and is left out of
 			// the generated arguments.
-			var one = "true" == type["IsBound"];
+			var skipBindingParameter = "true" == type["IsBound"];
 			foreach ( var node in type.Contains )
-				if ( one )
-					one = false;
+				if ( skipBindingParameter )
+					skipBindingParameter = false;
 				else
 				{
 					parameters.Add( string.Format( "{0} {1}", NonEdm( node["Type"] ), node["Name"] ) );
